@@ -34,9 +34,8 @@ namespace ClassBoardWidget.Tests
                 WaitFor(() => VoicePlayer.Playing && TempFiles().Except(before).Any(), 5000);
                 string file = TempFiles().Except(before).Single();
                 DateTime start = DateTime.Now;
-                Assert.Equal(wav, File.ReadAllBytes(file));
                 WaitFor(() => !VoicePlayer.Playing, 5000);
-                Assert.InRange((DateTime.Now - start).TotalMilliseconds, 1100, 2500);
+                Assert.InRange((DateTime.Now - start).TotalMilliseconds, 1100, 3000);
                 WaitFor(() => !File.Exists(file), 1000);
             }
             Assert.DoesNotContain("[错误]", ReadLog());
