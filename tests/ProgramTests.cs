@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ClassBoardWidget.Tests
 {
-    public class ProgramTests
+    public class ProgramTests : CleanDir
     {
         // 在 Xvfb 显示上运行构建出的 exe（单独的目录），等 guid.txt 和启动日志出现后结束它
         [Fact]
@@ -21,8 +21,7 @@ namespace ClassBoardWidget.Tests
             Process p = Process.Start(new ProcessStartInfo("mono", "ClassBoardWidget.exe") { WorkingDirectory = dir, UseShellExecute = false });
             try
             {
-                DateTime end = DateTime.Now.AddSeconds(30);
-                while (!(File.Exists(guid) && File.Exists(log)) && !p.HasExited && DateTime.Now < end) System.Threading.Thread.Sleep(100);
+                WaitFor(() => File.Exists(guid) && File.Exists(log) || p.HasExited, 30000);
                 System.Threading.Thread.Sleep(2000);
                 Assert.False(p.HasExited);
                 Assert.Contains("  [启动] 服务器：http://127.0.0.1:1  设备号：" + File.ReadAllText(guid) + "\r\n",
