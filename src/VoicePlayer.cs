@@ -15,6 +15,8 @@ namespace ClassBoardWidget
     static class VoicePlayer
     {
         private static readonly object Lk = new object();
+        private static readonly object PlayLk = new object();   // 播放线程逐个运行：旧线程收完尾，新的才开始
+        private static int _gen = 0;   // 每次开始播放或 Stop 加一；排队时已被取代的线程不再播放
         private static volatile bool _playing = false;
         private static string _mciAlias = ""; // MCI：播放 wav 用 type waveaudio，播放 mp3 用 type mpegvideo
         private static string _tempFile = "";
@@ -32,11 +34,16 @@ namespace ClassBoardWidget
                 // While something is playing, a call only stops it and does not start the new URL.
                 if (_playing) { StopCore(); return; }
                 string u = url; string e = string.IsNullOrEmpty(ext) ? "wav" : ext;
+                int g = ++_gen;
                 System.Threading.ThreadPool.QueueUserWorkItem(delegate
                 {
-                    try { Play(u, e); }
-                    catch (Exception ex) { Log.Error("播放语音", ex); }
-                    finally { _playing = false; }
+                    lock (PlayLk)
+                    {
+                        if (g != _gen) return;
+                        try { Play(u, e); }
+                        catch (Exception ex) { Log.Error("播放语音", ex); }
+                        finally { _playing = false; }
+                    }
                 });
             }
         }
@@ -49,11 +56,16 @@ namespace ClassBoardWidget
                 // Unlike Toggle, this stops the current sound and then always starts the new one.
                 if (_playing) StopCore();
                 string u = url; string e = string.IsNullOrEmpty(ext) ? "wav" : ext;
+                int g = ++_gen;
                 System.Threading.ThreadPool.QueueUserWorkItem(delegate
                 {
-                    try { Play(u, e); }
-                    catch (Exception ex) { Log.Error("播放语音", ex); }
-                    finally { _playing = false; }
+                    lock (PlayLk)
+                    {
+                        if (g != _gen) return;
+                        try { Play(u, e); }
+                        catch (Exception ex) { Log.Error("播放语音", ex); }
+                        finally { _playing = false; }
+                    }
                 });
             }
         }
@@ -150,7 +162,7 @@ namespace ClassBoardWidget
 
         static void TryDelete(string f) { try { if (System.IO.File.Exists(f)) System.IO.File.Delete(f); } catch { } }
 
-        public static void Stop() { lock (Lk) { StopCore(); } }
+        public static void Stop() { lock (Lk) { _gen++; StopCore(); } }
         static void StopCore()
         {
             // Clearing _playing first makes the polling loop in Play exit on its next check.

@@ -54,6 +54,27 @@ namespace ClassBoardWidget.Tests
             Assert.DoesNotContain("[错误]", ReadLog());
         }
 
+        // 正在播放时再调 PlayAsync：旧的播放线程收尾时不能停掉新的这一段
+        [Fact]
+        public void PlayAsyncWhilePlayingPlaysTheNewClipToItsEnd()
+        {
+            byte[] longWav = Wav(10000), shortWav = Wav(1500);
+            using (TestServer srv = new TestServer(r => r.Url.AbsolutePath == "/b.wav" ? shortWav : longWav))
+            {
+                string[] before = TempFiles();
+                VoicePlayer.PlayAsync(srv.Url + "a.wav", "wav");
+                WaitFor(() => VoicePlayer.Playing && TempFiles().Except(before).Any(), 5000);
+                Thread.Sleep(400);
+                VoicePlayer.PlayAsync(srv.Url + "b.wav", "wav");
+                WaitFor(() => VoicePlayer.Playing, 5000);
+                DateTime start = DateTime.Now;
+                WaitFor(() => !VoicePlayer.Playing, 5000);
+                Assert.InRange((DateTime.Now - start).TotalMilliseconds, 1100, 3000);
+                WaitFor(() => !TempFiles().Except(before).Any(), 1000);
+            }
+            Assert.DoesNotContain("[错误]", ReadLog());
+        }
+
         static void PlayThenStop(Action play, Action stop)
         {
             string[] before = TempFiles();
