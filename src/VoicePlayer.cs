@@ -131,13 +131,13 @@ namespace ClassBoardWidget
                 }
                 // MCI 打开失败则回退
                 try { System.Diagnostics.Process.Start(filePath); }
-                catch { }
+                catch (Exception ex) { Log.Error("播放语音", ex); }
             }
             else
             {
                 // 其它音频格式：交给系统默认程序打开
                 try { System.Diagnostics.Process.Start(filePath); }
-                catch { }
+                catch (Exception ex) { Log.Error("播放语音", ex); }
             }
         }
 
