@@ -201,9 +201,9 @@ namespace ClassBoardWidget
             // Must run before the AutoH decision and the MinH/MaxH clamp; 64 is folded to 34,
             // which does not switch off automatic height.
             if (s.H == 64) s.H = 34;    // 高度 64 收回到 34
-            // 高度模式：新装机 = 自动（h=34 视为旧值，迁移到自动）
-            if (autoH == true)
-                s.AutoH = true;
+            // 高度模式：有 autoh 就按它；没有时新装机 = 自动（h=34 视为旧值，迁移到自动）
+            if (autoH.HasValue)
+                s.AutoH = autoH.Value;
             else if (hLegacy)
                 s.AutoH = false;
             // HPct is clamped before AutoHeight uses it, so the automatic height stays between

@@ -53,7 +53,7 @@ namespace ClassBoardWidget.Tests
         [InlineData("h=50", false, 50)]
         [InlineData("h=34", true, 0)]
         [InlineData("h=64", true, 0)]
-        [InlineData("h=64\nautoh=0", true, 0)]
+        [InlineData("h=64\nautoh=0", false, 34)]
         [InlineData("h=50\nautoh=1", true, 0)]
         public void LegacyHeightMigration(string ini, bool auto, int h)
         {
