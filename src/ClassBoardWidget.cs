@@ -1,10 +1,6 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.Diagnostics;
-using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Windows.Forms;
 

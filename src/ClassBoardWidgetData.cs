@@ -1,9 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Runtime.Serialization.Json;
-using System.Windows.Forms;
 
 namespace ClassBoardWidget
 {

@@ -1,13 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Net;
-using System.Runtime.Serialization.Json;
 using System.Text;
-using System.Threading;
-using System.Windows.Forms;
 
 namespace ClassBoardWidget
 {

@@ -1,12 +1,8 @@
 using System;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.Media;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace ClassBoardWidget
 {
