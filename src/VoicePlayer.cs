@@ -18,25 +18,25 @@ namespace ClassBoardWidget
         private static string _tempFile = "";
 
         [DllImport("winmm.dll", CharSet = CharSet.Auto)]
-        private static extern int mciSendString(string command, System.Text.StringBuilder ret, int retLen, IntPtr hwnd);
+        private static extern int mciSendString(string command, StringBuilder ret, int retLen, IntPtr hwnd);
 
         public static bool Playing { get { return _playing; } }
 
-        /** 切换播放（正在播放时调用此方法则停止） */
+        /// <summary>切换播放（正在播放时调用此方法则停止）</summary>
         public static void Toggle(string url, string ext)
         {
             lock (Lk)
             {
                 // While something is playing, a call only stops it and does not start the new URL.
                 if (_playing) { StopCore(); return; }
-                string u = url; string e = string.IsNullOrEmpty(ext) ? "wav" : ext;
+                string e = string.IsNullOrEmpty(ext) ? "wav" : ext;
                 int g = ++_gen;
-                System.Threading.ThreadPool.QueueUserWorkItem(delegate
+                ThreadPool.QueueUserWorkItem(delegate
                 {
                     lock (PlayLk)
                     {
                         if (g != _gen) return;
-                        try { Play(u, e); }
+                        try { Play(url, e); }
                         catch (Exception ex) { Log.Error("播放语音", ex); }
                         finally { _playing = false; }
                     }
@@ -44,21 +44,21 @@ namespace ClassBoardWidget
             }
         }
 
-        /** 先停掉旧播放再播新的 */
+        /// <summary>先停掉旧播放再播新的</summary>
         public static void PlayAsync(string url, string ext)
         {
             lock (Lk)
             {
                 // Unlike Toggle, this stops the current sound and then always starts the new one.
                 if (_playing) StopCore();
-                string u = url; string e = string.IsNullOrEmpty(ext) ? "wav" : ext;
+                string e = string.IsNullOrEmpty(ext) ? "wav" : ext;
                 int g = ++_gen;
-                System.Threading.ThreadPool.QueueUserWorkItem(delegate
+                ThreadPool.QueueUserWorkItem(delegate
                 {
                     lock (PlayLk)
                     {
                         if (g != _gen) return;
-                        try { Play(u, e); }
+                        try { Play(url, e); }
                         catch (Exception ex) { Log.Error("播放语音", ex); }
                         finally { _playing = false; }
                     }
@@ -105,7 +105,7 @@ namespace ClassBoardWidget
             {
                 // A tick-based alias keeps each open MCI device distinct from earlier ones.
                 string alias = "cbvoice_" + DateTime.Now.Ticks;
-                System.Text.StringBuilder ret = new System.Text.StringBuilder(256);
+                StringBuilder ret = new StringBuilder(256);
                 int err = mciSendString("open \"" + filePath + "\" " + device + " alias " + alias, ret, 256, IntPtr.Zero);
                 if (err == 0)
                 {
@@ -114,11 +114,11 @@ namespace ClassBoardWidget
                     // 轮询等待播放结束（或被停止）
                     while (_playing)
                     {
-                        var s = new System.Text.StringBuilder(64);
+                        var s = new StringBuilder(64);
                         mciSendString("status " + alias + " mode", s, 64, IntPtr.Zero);
                         string mode = s.ToString();
                         if (mode.IndexOf("playing") < 0) break;
-                        System.Threading.Thread.Sleep(300);
+                        Thread.Sleep(300);
                     }
                     // StopCore closes the alias and deletes the temp file once playback ends on
                     // its own.
@@ -156,7 +156,7 @@ namespace ClassBoardWidget
             catch { return false; }
         }
 
-        static void TryDelete(string f) { try { if (System.IO.File.Exists(f)) System.IO.File.Delete(f); } catch { } }
+        static void TryDelete(string f) { try { if (File.Exists(f)) File.Delete(f); } catch { } }
 
         public static void Stop() { lock (Lk) { _gen++; StopCore(); } }
         static void StopCore()
