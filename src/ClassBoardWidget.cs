@@ -244,7 +244,7 @@ namespace ClassBoardWidget
         public static double ScaleOf(int h)
         {
             // h=34 gives 1.0; the 0.6..3.6 range bounds the factor even for h outside MinH..MaxH.
-            double r = h / 34.0;
+            double r = h / BaseH;
             if (r < 0.6) r = 0.6;
             if (r > 3.6) r = 3.6;     // 放到 120 的时候整体约 3.5 倍
             return r;
